@@ -64,6 +64,7 @@ public class PluginTests
         Assert.Contains("[[\"ev\",{\"x()\":\"EventTweaks_TrainRoomCount\"},{\"f()\":\"GetTrainRoomInstallList\"}", json);
         Assert.Contains("{\"EventTweaksHammer\":", json);
         Assert.Contains("\"EventTweaksHammerOffer\":[\"^EventTweaks_HephHammerOffer\"", json);
+        Assert.Contains("{\"c-0\":[\"\\n\",{\"->\":\"TrainRoomInstall.HephOffer\"}", json);
         Assert.Equal(3, Count(json, "RelicReward\",\"\\n\",{\"->\":\"TrainRoomInstall.EventTweaksHammer\"}"));
         JsonDocument.Parse(json).Dispose();
     }

@@ -34,13 +34,13 @@ internal static class HephsBlueprints
     private const string StitchAnchor = "{\"HephOffer\":";
     /// <summary>
     /// Non-Heph runs fall through straight to the ending, so only Heph runs see the hammer offer;
-    /// both of its choices end the event.
+    /// taking the hammer goes on to the game's HephOffer stitch, which gives it, and leaving it ends the event.
     /// </summary>
     private const string HammerStitches = "{\"EventTweaksHammer\":[[\"ev\",{\"x()\":\"EventTweaks_IsHeph\"},\"/ev\",{\"->\":\".^.b\",\"c\":true},{\"b\":[{\"->\":\"TrainRoomInstall.EventTweaksHammerOffer\"},null]}],"
         + "{\"->\":\"TrainRoomInstall.ending\"},{\"#f\":3}],\"EventTweaksHammerOffer\":[\"^EventTweaks_HephHammerOffer\",\"\\n\","
         + "\"ev\",\"str\",\"^EventTweaksTakeHammer\",\"/str\",\"/ev\",{\"*\":\".^.c-0\",\"flg\":4},"
         + "\"ev\",\"str\",\"^EventTweaksNoHammer\",\"/str\",\"/ev\",{\"*\":\".^.c-1\",\"flg\":4},"
-        + "{\"c-0\":[\"\\n\",{\"->\":\"TrainRoomInstall.ending\"},{\"#f\":7}],"
+        + "{\"c-0\":[\"\\n\",{\"->\":\"TrainRoomInstall.HephOffer\"},{\"#f\":7}],"
         + "\"c-1\":[\"\\n\",{\"->\":\"TrainRoomInstall.ending\"},{\"#f\":7}],\"#f\":3}],\"HephOffer\":";
 
     public static void Init(ConfigFile config)
