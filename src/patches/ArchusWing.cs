@@ -90,8 +90,7 @@ internal static class ArchusWing
                 Plugin.Logger.LogWarning($"{Knot} changed in the Ink story; Archus' Wing left as is.");
                 return;
             }
-            __0 = __0.Replace(PurifyChoice, "\"^Purify\",\"/str\",{\"x()\":\"GetTrainHealth\"},10,\">\",\"/ev\",{\"*\":\".^.c-0\",\"flg\":5},"
-                    + GiveWingChoice)
+            __0 = __0.Replace(PurifyChoice, PurifyChoice + GiveWingChoice)
                 .Replace(StitchAnchor, GiveWingBranch + BranchEnd + Rolls + Restored + "\"round2\":");
         }
     }
