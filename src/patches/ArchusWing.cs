@@ -52,12 +52,12 @@ internal static class ArchusWing
     {
         // Rolls 1 to 3 lead to the next roll and roll 4 leads to the restored knot, whether or not
         // the roll was won.
-        string win = $"{Knot}.{(k < 4 ? $"EventTweaksWing{k + 1}" : "EventTweaksRestored")}";
+        string next = $"{Knot}.{(k < 4 ? $"EventTweaksWing{k + 1}" : "EventTweaksRestored")}";
         // Ink's rnd draws from 1 to 2 inclusive, so each roll wins with a one in two chance,
         // giving on average two rare relic rewards over four rolls.
         return $"\"EventTweaksWing{k}\":[\"ev\",1,2,\"rnd\",1,\"==\",\"/ev\",{{\"->\":\"{Knot}.EventTweaksWing{k}.win\",\"c\":true}},"
-            + $"{{\"->\":\"{win}\"}},{{\"win\":[\"^>>>GIVE_REWARD: CorruptedAngelRareRelicReward{k}\",\"\\n\","
-            + $"{{\"->\":\"{win}\"}},null],\"#f\":3}}],";
+            + $"{{\"->\":\"{next}\"}},{{\"win\":[\"^>>>GIVE_REWARD: CorruptedAngelRareRelicReward{k}\",\"\\n\","
+            + $"{{\"->\":\"{next}\"}},null],\"#f\":3}}],";
     }));
 
     public static void Init(ConfigFile config)
